@@ -32,8 +32,24 @@ public sealed class UpdateTests : IDisposable
         Assert.True(SignedUpdateSource.VerifyLocal(Asset(), packages.FullName));
         Assert.False(SignedUpdateSource.VerifyLocal(Asset(hash: new string('0', 64)), packages.FullName));
         Assert.False(SignedUpdateSource.VerifyLocal(Asset(size: package.Length + 1), packages.FullName));
-        Assert.False(SignedUpdateSource.VerifyLocal(Asset(name: "../RecorderTelreTro-1.2.0-full.nupkg"), Path.Combine(packages.FullName, "sous")));
+        Assert.False(SignedUpdateSource.VerifyLocal(Asset(name: "RecorderTelreTro-x/../../RecorderTelreTro-1.2.0-full.nupkg"), Path.Combine(packages.FullName, "sous")));
         Assert.False(SignedUpdateSource.VerifyLocal(Asset(), null!));
+    }
+
+    [Fact]
+    public void UpdateConfig_is_read_from_updates_json_beside_the_program()
+    {
+        string file = Path.Combine(AppContext.BaseDirectory, "updates.json");
+        Assert.Null(UpdateConfig.Load());
+        File.WriteAllText(file, "{ \"baseUrl\": \"https://mises-a-jour.example/recorder\", \"publicKey\": \"Y2xl\" }");
+        try
+        {
+            Assert.Equal(new UpdateConfig("https://mises-a-jour.example/recorder", "Y2xl"), UpdateConfig.Load());
+        }
+        finally
+        {
+            File.Delete(file);
+        }
     }
 
     [Theory]
