@@ -35,11 +35,11 @@ app.MapPost("/v1/transcribe", async (HttpRequest request, string? format, int? c
     await request.Body.CopyToAsync(buffer);
     byte[] body = buffer.ToArray();
     // The prefix gives the closer track's length; the client track runs to the end of the body.
-    if (body.Length < 4 || BinaryPrimitives.ReadUInt32BigEndian(body) > body.Length - 4)
+    if (body.Length < 4 || BinaryPrimitives.ReadUInt32BigEndian(body) is var closerLength && closerLength > body.Length - 4)
     {
         return Failure("Corps de la requête invalide.");
     }
-    int split = 4 + (int)BinaryPrimitives.ReadUInt32BigEndian(body);
+    int split = 4 + (int)closerLength;
     var closerSpans = Speech.Spans(body.AsSpan(4, split - 4));
     var clientSpans = Speech.Spans(body.AsSpan(split));
     if (closerSpans is null || clientSpans is null)

@@ -10,6 +10,7 @@ public sealed class UpdateTests : IDisposable
 {
     private readonly DirectoryInfo packages = Directory.CreateTempSubdirectory("recorder-packages-");
     private readonly byte[] package = RandomNumberGenerator.GetBytes(4096);
+    private readonly string key = Convert.ToBase64String(ECDsa.Create().ExportSubjectPublicKeyInfo());
 
     public void Dispose() => packages.Delete(true);
 
@@ -57,15 +58,12 @@ public sealed class UpdateTests : IDisposable
     [InlineData("https://moi:secret@mises-a-jour.example/recorder")]
     public void Feed_address_must_be_plain_https(string address)
     {
-        var key = Convert.ToBase64String(ECDsa.Create().ExportSubjectPublicKeyInfo());
-
         Assert.Throws<InvalidDataException>(() => new SignedUpdateSource(new UpdateConfig(address, key)));
     }
 
     [Fact]
     public async Task GetReleaseFeed_refuses_another_channel()
     {
-        var key = Convert.ToBase64String(ECDsa.Create().ExportSubjectPublicKeyInfo());
         var source = new SignedUpdateSource(new UpdateConfig("https://mises-a-jour.example/recorder", key));
 
         await Assert.ThrowsAsync<InvalidDataException>(() => source.GetReleaseFeed(NullVelopackLogger.Instance, "RecorderTelreTro", "win"));
