@@ -1,13 +1,10 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Velopack;
 using Velopack.Locators;
-using Velopack.Sources;
 
 namespace RecorderTelreTro;
 
@@ -99,10 +96,10 @@ internal sealed class RecorderWindow : Form
             core.SetVirtualHostNameToFolderMapping("recorder-ui.example", Path.Combine(AppContext.BaseDirectory, "ui"), CoreWebView2HostResourceAccessKind.Deny);
             // Top-level navigation is allowed only to Entry, and every frame navigation, new
             // window and permission request is refused.
-            core.NavigationStarting += (_, event_) => event_.Cancel = event_.Uri != Entry;
-            core.FrameNavigationStarting += (_, event_) => event_.Cancel = true;
-            core.NewWindowRequested += (_, event_) => event_.Handled = true;
-            core.PermissionRequested += (_, event_) => event_.State = CoreWebView2PermissionState.Deny;
+            core.NavigationStarting += (_, args) => args.Cancel = args.Uri != Entry;
+            core.FrameNavigationStarting += (_, args) => args.Cancel = true;
+            core.NewWindowRequested += (_, args) => args.Handled = true;
+            core.PermissionRequested += (_, args) => args.State = CoreWebView2PermissionState.Deny;
             core.WebMessageReceived += HandleMessage;
             RefreshSources();
             core.Navigate(Entry);
@@ -154,7 +151,7 @@ internal sealed class RecorderWindow : Form
             bool flag(string key) => fields.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
             // This is the call matching the "id" field, or null when the field is missing, is not
             // a GUID, or matches no call.
-            var id = Guid.TryParse(text("id"), out var parsedId) ? calls.Find(item => item.Id == parsedId) : null;
+            var call = Guid.TryParse(text("id"), out var parsedId) ? calls.Find(item => item.Id == parsedId) : null;
             switch (text("action"))
             {
                 case "ready":
@@ -164,8 +161,7 @@ internal sealed class RecorderWindow : Form
                     RefreshSources();
                     break;
                 case "choose" when phase == "idle":
-                    var requested = int.TryParse(text("target"), out var selectedTarget) && targets.Any(item => item.ProcessId == selectedTarget) ? selectedTarget : 0;
-                    target = requested;
+                    target = int.TryParse(text("target"), out var selectedTarget) && targets.Any(item => item.ProcessId == selectedTarget) ? selectedTarget : 0;
                     var mic = text("microphone");
                     microphone = microphones.Any(item => item.Id == mic) ? mic : "";
                     video = flag("video");
@@ -176,35 +172,35 @@ internal sealed class RecorderWindow : Form
                 case "stop" when phase == "recording":
                     await StopRecording();
                     break;
-                case "select" when id is not null:
-                    selected = id.Id;
+                case "select" when call is not null:
+                    selected = call.Id;
                     break;
                 // The call being recorded can't be renamed, analysed, trashed, exported or opened
                 // until it stops.
-                case "rename" when id is not null && id != active:
+                case "rename" when call is not null && call != active:
                     var contact = text("contact").Trim();
                     // The name is cut to 160 characters, so a 200-character contact keeps its
                     // first 160.
-                    id.Contact = contact[..Math.Min(160, contact.Length)];
-                    store.Save(id);
+                    call.Contact = contact[..Math.Min(160, contact.Length)];
+                    store.Save(call);
                     break;
-                case "analyze" when id is not null && id != active:
-                    await Analyze(id);
+                case "analyze" when call is not null && call != active:
+                    await Analyze(call);
                     break;
                 // A call under analysis can't be trashed, since analysis still saves to it.
-                case "trash" when id is not null && id != active && !inAnalysis.Contains(id.Id):
-                    store.Trash(id.Id);
-                    calls.Remove(id);
-                    if (selected == id.Id)
+                case "trash" when call is not null && call != active && !inAnalysis.Contains(call.Id):
+                    store.Trash(call.Id);
+                    calls.Remove(call);
+                    if (selected == call.Id)
                     {
                         selected = calls.FirstOrDefault()?.Id;
                     }
                     break;
-                case "export" when id?.Transcript is not null && id != active:
-                    Export(id);
+                case "export" when call?.Transcript is not null && call != active:
+                    Export(call);
                     break;
-                case "openFile" when id is not null && id != active:
-                    OpenTrack(id, text("file"));
+                case "openFile" when call is not null && call != active:
+                    OpenTrack(call, text("file"));
                     break;
                 case "saveSettings" or "checkConnection":
                     var token = text("token");
@@ -254,9 +250,9 @@ internal sealed class RecorderWindow : Form
                 call.Platform,
                 call.StartedAt,
                 call.DurationMs,
-                Phase = call.Phase,
-                Warning = call.Warning,
-                Error = call.Error,
+                call.Phase,
+                call.Warning,
+                call.Error,
                 Transcript = call.Id == selected ? call.Transcript : null,
                 Insights = call.Id == selected ? call.Insights : null,
                 Active = call == active,
