@@ -1,5 +1,3 @@
-using NAudio.Wave;
-using ScreenRecorderLib;
 using System.Text;
 using System.Text.Json.Nodes;
 
