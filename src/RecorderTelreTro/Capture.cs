@@ -40,9 +40,9 @@ internal sealed class WindowsCapture
 
    internal static List<Microphone> Microphones()
    {
-      using var recording = new MMDeviceEnumerator();
+      using var enumerator = new MMDeviceEnumerator();
       var output = new List<Microphone>();
-      foreach( var device in recording.EnumerateAudioEndPoints( DataFlow.Capture, DeviceState.Active ) )
+      foreach( var device in enumerator.EnumerateAudioEndPoints( DataFlow.Capture, DeviceState.Active ) )
          using( device )
             output.Add( new Microphone( device.ID, device.FriendlyName ) );
       return output.OrderBy( item => item.Name, StringComparer.CurrentCultureIgnoreCase ).ToList();
@@ -75,8 +75,8 @@ internal sealed class WindowsCapture
          microphone = mic.Length == 0 ? devices.GetDefaultAudioEndpoint( DataFlow.Capture, Role.Communications ) : devices.GetDevice( mic );
          // Captures only the target process tree's output, so other apps' sound stays out of the
          // client track.
-         var system = await new WasapiRecorderBuilder().WithProcessLoopback( (uint)target.ProcessId, ProcessLoopbackMode.IncludeTargetProcessTree ).WithFormat( Format ).BuildAsync();
-         client = new AudioTrack( system, store.Track( call.Id, "client" ), clock );
+         var loopback = await new WasapiRecorderBuilder().WithProcessLoopback( (uint)target.ProcessId, ProcessLoopbackMode.IncludeTargetProcessTree ).WithFormat( Format ).BuildAsync();
+         client = new AudioTrack( loopback, store.Track( call.Id, "client" ), clock );
          closer = new AudioTrack( new WasapiRecorderBuilder().WithDevice( microphone ).WithFormat( Format ).Build(), store.Track( call.Id, "closer" ), clock );
          // Restarted just before both tracks start so their offsets share one zero point.
          clock.Restart();
@@ -142,8 +142,8 @@ internal sealed class WindowsCapture
       Dictionary<string, int> offsets = [];
       // Order matters: index 0 is named "closer" and index 1 "client" below.
       AudioTrack[] tracks = [ closer, client ];
-      foreach( var owned in tracks )
-         owned?.Stop();
+      foreach( var track in tracks )
+         track?.Stop();
       if( video != null )
          try
          {
