@@ -26,7 +26,7 @@ internal sealed class AnalysisBackend
     internal Task<JsonObject> Transcribe(Call call, CallStore store)
     {
         // Missing offsets are sent as 0.
-        var query = "/v1/transcribe?format=wav&closer=" + call.Offsets.GetValueOrDefault("closer").ToString() +
+        var query = "/v1/transcribe?format=wav&closer=" + call.Offsets.GetValueOrDefault("closer") +
             "&client=" + call.Offsets.GetValueOrDefault("client");
         return Send(HttpMethod.Post, query, new Tracks(store.Track(call.Id, "closer"), store.Track(call.Id, "client")));
     }
@@ -193,7 +193,7 @@ internal sealed class CallStore
     }
 
     internal ServerConfig LoadConfig() =>
-        Read<ServerConfig>(Path.Combine(Root, "server.json")) is { } saved ? saved : new ServerConfig();
+        Read<ServerConfig>(Path.Combine(Root, "server.json")) ?? new ServerConfig();
 
     internal void SaveConfig(ServerConfig config)
     {
