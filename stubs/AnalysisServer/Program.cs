@@ -138,7 +138,7 @@ static class Speech
                     }
                     if (Math.Sqrt(energy / frame) < Threshold)
                         continue;
-                    int at = start / 2 * 1000 / rate;
+                    int at = (int)(start / 2 * 1000L / rate);
                     if (spans.Count > 0 && at - spans[^1].End <= GapMs)
                         spans[^1] = (spans[^1].Start, at + FrameMs);
                     else
